@@ -164,7 +164,7 @@ namespace Inklet
             if (message.Msg == 74 && message.LParam != IntPtr.Zero)
             {
                 var data = (ShellIntegration.CopyData)Marshal.PtrToStructure(message.LParam, typeof(ShellIntegration.CopyData));
-                if (new IntPtr(data.Tag) == ShellIntegration.MessageTag && data.Data != IntPtr.Zero && data.Length >= 2 && data.Length <= 64002 && data.Length % 2 == 0)
+                if (data.Tag == ShellIntegration.MessageTag && data.Data != IntPtr.Zero && data.Length >= 2 && data.Length <= 64002 && data.Length % 2 == 0)
                 {
                     var path = Marshal.PtrToStringUni(data.Data, data.Length / 2 - 1);
                     // The open is posted rather than run here, so the sender's blocking send
