@@ -144,6 +144,22 @@ namespace Inklet.Tests {
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] xevent);
+        [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+
+        /// <summary>Asks the window to close, as a window manager's close button does (WM_DELETE_WINDOW).</summary>
+        public static void Close(string id) {
+            IntPtr display = XOpenDisplay(IntPtr.Zero);
+            // XClientMessageEvent on 64-bit: type, serial, send_event, display, window, message_type, format, data[5].
+            var message = new long[24];
+            message[0] = 33; message[4] = long.Parse(id); message[5] = (long)XInternAtom(display, "WM_PROTOCOLS", false); message[6] = 32;
+            message[7] = (long)XInternAtom(display, "WM_DELETE_WINDOW", false);
+            XSendEvent(display, new IntPtr(long.Parse(id)), false, IntPtr.Zero, message);
+            XCloseDisplay(display);
+        }
+
         /// <summary>Types text into the focused box of the window with that title, then presses a key (Enter by default).</summary>
         public static void Answer(string title, string text, string key = "Return") {
             string id = WaitWindow(title);
