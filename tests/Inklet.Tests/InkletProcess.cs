@@ -43,10 +43,11 @@ namespace Inklet.Tests {
         public InkletProcess(string arguments = "", string profile = null, string home = null, string exe = null, IDictionary<string, string> environment = null, bool wait = true) {
             if (profile == null) owned.Add(profile = TempFolder());
             if (home == null) owned.Add(home = TempFolder());
-            Profile = profile;
             Home = home;
+            // An empty profile starts the default one, LocalApplicationData/Inklet under HOME.
+            Profile = profile == "" ? Path.Combine(home, ".local", "share", "Inklet") : profile;
             Exe = exe ?? Path.Combine(BuildDirectory, "Inklet.exe");
-            var start = new ProcessStartInfo("mono", "\"" + Exe + "\" " + arguments + " --profile \"" + Profile + "\"") {
+            var start = new ProcessStartInfo("mono", "\"" + Exe + "\" " + arguments + (profile == "" ? "" : " --profile \"" + Profile + "\"")) {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8
             };
