@@ -69,7 +69,7 @@ namespace Inklet.Tests {
                 Assert.DoesNotContain(app.CallItems("workspaceList"), item => (string)item["path"] == x);
                 // Settings reach the other ready windows.
                 int count = app.Lines.Length;
-                app.Call("settings", new { separateWindows = false });
+                app.Call("settings", new { separateWindows = false, documentId = "dropped" });
                 Assert.False((bool)app.Event("settingsChanged", 2, count)["separateWindows"]);
                 Assert.Equal("{\"separateWindows\":false}", File.ReadAllText(Path.Combine(profile, "settings.json")));
                 // A file open in the other window is selected there and left out here.
