@@ -40,7 +40,7 @@ namespace Inklet.Tests {
                     closed.Stop();
                     Assert.StartsWith("语音合成失败：", app.Error("synthesizeSpeech", new { text = "hello", endpoint = "ws://127.0.0.1:" + nothing + "/edge" }));
                 }
-                finally { service.Kill(); }
+                finally { if (!service.HasExited) service.Kill(); }
             }
         }
     }
