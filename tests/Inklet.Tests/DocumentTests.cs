@@ -15,52 +15,37 @@ namespace Inklet.Tests {
             return path;
         }
 
-        static string Start(InkletProcess app) {
-            string id = app.Call("hello")["document"]["id"];
-            app.Call("ready");
-            return id;
-        }
-
         [Fact]
         public void OpenLoadsOnlyTheLastWithItsReadingPosition() {
             string profile = InkletProcess.TempFolder(), a = Write(profile, "d/a.md", "a"), b = Write(profile, "d/b.md", "b"), big = Write(profile, "d/big.md", "");
             File.WriteAllText(Path.Combine(profile, "reading-positions.json"), "[{\"Path\":\"" + b + "\",\"SourcePosition\":7,\"ActivePane\":\"source\",\"UpdatedAt\":\"2026-01-01T00:00:00Z\"}]");
             using (var stream = File.OpenWrite(big)) stream.SetLength(25L << 20);
             using (var app = new InkletProcess("", profile)) {
-                Start(app);
-                int count = app.Lines.Length;
-                app.Send("1 message {\"id\":1,\"command\":\"open\"}");
-                Screen.Answer("打开 Markdown", "\"" + a + "\" \"" + b + "\"");
-                var documents = InkletProcess.Items(InkletProcess.Json.Deserialize<Dictionary<string, object>>(app.WaitLine(line => line.StartsWith("1 message {\"id\":1,"), from: count).Substring(10))["result"] is Dictionary<string, object> result ? result["documents"] : null);
+                app.Ready();
+                var documents = InkletProcess.Items(OpenThroughDialog(app, "\"" + a + "\" \"" + b + "\"")["documents"]);
                 Assert.Equal(new[] { "a.md", "b.md" }, documents.Select(item => item["name"]));
                 Assert.False(documents[0].ContainsKey("text"));
                 Assert.Equal("b", documents[1]["text"]);
                 Assert.Equal(7, ((Dictionary<string, object>)documents[1]["readingPosition"])["SourcePosition"]);
                 Assert.Equal("a", app.Call("loadDocument", new { documentId = documents[0]["id"] })["text"]);
                 // A file that cannot be added becomes a warning; the rest still open.
-                app.Send("1 message {\"id\":2,\"command\":\"open\"}");
-                Screen.Answer("打开 Markdown", "\"" + big + "\" \"" + Write(profile, "d/c.md", "c") + "\"");
-                var reply = InkletProcess.Json.Deserialize<Dictionary<string, object>>(app.WaitLine(line => line.StartsWith("1 message {\"id\":2,")).Substring(10));
-                var opened = (Dictionary<string, object>)reply["result"];
+                var opened = OpenThroughDialog(app, "\"" + big + "\" \"" + Write(profile, "d/c.md", "c") + "\"");
                 Assert.Equal("c", InkletProcess.Items(opened["documents"]).Single()["text"]);
                 Assert.StartsWith("big.md: 当前版本支持不超过 24 MB", (string)((System.Collections.ArrayList)opened["warnings"])[0]);
             }
         }
 
-        static Dictionary<string, object> OpenThroughDialog(InkletProcess app, string path, int id) {
-            int count = app.Lines.Length;
-            app.Send("1 message {\"id\":" + id + ",\"command\":\"open\"}");
-            Screen.Answer("打开 Markdown", "\"" + path + "\"");
-            return (Dictionary<string, object>)InkletProcess.Json.Deserialize<Dictionary<string, object>>(app.WaitLine(line => line.StartsWith("1 message {\"id\":" + id + ","), from: count).Substring(10))["result"];
+        static Dictionary<string, object> OpenThroughDialog(InkletProcess app, string answer) {
+            return (Dictionary<string, object>)app.PostThroughDialog("open", new { }, "打开 Markdown", answer)["result"];
         }
 
         [Fact]
         public void SeparateWindowsAndFilesOpenElsewhere() {
             string profile = InkletProcess.TempFolder(), x = Write(profile, "x.md", "x");
             using (var app = new InkletProcess("", profile)) {
-                Start(app);
+                app.Ready();
                 app.Call("settings", new { separateWindows = true });
-                Assert.Empty(InkletProcess.Items(OpenThroughDialog(app, x, 1)["documents"]));
+                Assert.Empty(InkletProcess.Items(OpenThroughDialog(app, "\"" + x + "\"")["documents"]));
                 app.WaitLine(line => line.StartsWith("2 navigate https://inklet.local/index.html?window=") && line.EndsWith(" 200"));
                 var second = app.Call("hello", view: 2);
                 Assert.Equal("x", second["document"]["text"]);
@@ -74,7 +59,7 @@ namespace Inklet.Tests {
                 Assert.Equal("{\"separateWindows\":false}", File.ReadAllText(Path.Combine(profile, "settings.json")));
                 // A file open in the other window is selected there and left out here.
                 count = app.Lines.Length;
-                Assert.Empty(InkletProcess.Items(OpenThroughDialog(app, x, 2)["documents"]));
+                Assert.Empty(InkletProcess.Items(OpenThroughDialog(app, "\"" + x + "\"")["documents"]));
                 Assert.Equal(second["document"]["id"], app.Event("selectDocument", 2, count)["id"]);
             }
         }
@@ -83,8 +68,8 @@ namespace Inklet.Tests {
         public void HistoryListsAndReopens() {
             string profile = InkletProcess.TempFolder(), a = Write(profile, "a.md", "a"), b = Write(profile, "b.md", "b");
             using (var app = new InkletProcess("\"" + a + "\"", profile)) {
-                string first = Start(app);
-                OpenThroughDialog(app, b, 1);
+                string first = app.Ready();
+                OpenThroughDialog(app, "\"" + b + "\"");
                 var history = app.CallItems("history");
                 Assert.Equal(new[] { b, a }, history.Select(item => item["Path"]));
                 app.Call("closeDocuments", new { ids = new[] { first } });
@@ -101,7 +86,7 @@ namespace Inklet.Tests {
         public void NewAndSwitchDocuments() {
             string profile = InkletProcess.TempFolder(), a = Write(profile, "a.md", "a");
             using (var app = new InkletProcess("\"" + a + "\"", profile)) {
-                string first = Start(app);
+                string first = app.Ready();
                 var created = app.Call("new");
                 Assert.Equal("未命名.md", created["name"]);
                 Assert.Equal(new[] { "a.md", "未命名.md" }, app.CallItems("workspaceList").Select(item => item["name"]));
@@ -118,7 +103,7 @@ namespace Inklet.Tests {
             string profile = InkletProcess.TempFolder(), file = Path.Combine(profile, "crlf.md");
             File.WriteAllBytes(file, new byte[] { 0xef, 0xbb, 0xbf }.Concat(Encoding.UTF8.GetBytes("one\r\n")).ToArray());
             using (var app = new InkletProcess("\"" + file + "\"", profile)) {
-                string id = Start(app);
+                string id = app.Ready();
                 var saved = app.Call("save", new { documentId = id, text = "one\ntwo\n", annotations = new { theme = "paper" } });
                 Assert.Equal(file, saved["path"]);
                 Assert.Equal(new byte[] { 0xef, 0xbb, 0xbf }.Concat(Encoding.UTF8.GetBytes("one\r\ntwo\r\n")), File.ReadAllBytes(file));
@@ -129,15 +114,6 @@ namespace Inklet.Tests {
             }
         }
 
-        static Dictionary<string, object> SaveThroughDialog(InkletProcess app, object args, string answer, int id, bool overwrite = false) {
-            int count = app.Lines.Length;
-            app.Send("1 message " + InkletProcess.Json.Serialize(new { id, command = "save", args }));
-            if (answer == null) Screen.Answer("保存 Markdown", null, "Escape");
-            else Screen.Answer("保存 Markdown", answer);
-            if (overwrite) { System.Threading.Thread.Sleep(800); Screen.Xdotool("key Return"); }
-            return InkletProcess.Json.Deserialize<Dictionary<string, object>>(app.WaitLine(line => line.StartsWith("1 message {\"id\":" + id + ","), from: count).Substring(10));
-        }
-
         [Fact]
         public void SaveAsThroughTheDialog() {
             string profile = InkletProcess.TempFolder(), a = Write(profile, "d/a.md", "![p](img/p.png)"), copy = Path.Combine(profile, "other", "a2.md");
@@ -145,15 +121,15 @@ namespace Inklet.Tests {
             Write(profile, "d/img/p.png", "png");
             Directory.CreateDirectory(Path.GetDirectoryName(copy));
             using (var app = new InkletProcess("\"" + a + "\"", profile)) {
-                string id = Start(app);
+                string id = app.Ready();
                 string untitled = app.Call("new")["id"];
                 // A cancelled dialog writes nothing.
-                Assert.Null(SaveThroughDialog(app, new { documentId = untitled, text = "new" }, null, 1)["result"]);
+                Assert.Null(app.PostThroughDialog("save", new { documentId = untitled, text = "new" }, "保存 Markdown", null)["result"]);
                 // Saving onto a file open as another document is refused.
-                Assert.StartsWith("目标文件已在工作空间打开", (string)SaveThroughDialog(app, new { documentId = untitled, text = "new" }, a, 2, true)["error"]);
+                Assert.StartsWith("目标文件已在工作空间打开", (string)app.PostThroughDialog("save", new { documentId = untitled, text = "new" }, "保存 Markdown", a, true)["error"]);
                 Assert.Equal("![p](img/p.png)", File.ReadAllText(a));
                 // Save As into another folder copies the images the document uses.
-                var saved = (Dictionary<string, object>)SaveThroughDialog(app, new { documentId = id, text = "![p](img/p.png)", saveAs = true, resources = new[] { "img/p.png" } }, copy, 3)["result"];
+                var saved = (Dictionary<string, object>)app.PostThroughDialog("save", new { documentId = id, text = "![p](img/p.png)", saveAs = true, resources = new[] { "img/p.png" } }, "保存 Markdown", copy)["result"];
                 Assert.Equal(copy, saved["path"]);
                 Assert.Equal("png", File.ReadAllText(Path.Combine(profile, "other", "img", "p.png")));
                 Assert.Equal(copy, app.CallItems("workspaceList").First(item => (string)item["id"] == id)["path"]);
@@ -164,7 +140,7 @@ namespace Inklet.Tests {
         public void DraftsComeBackWithTheirDeltas() {
             string profile = InkletProcess.TempFolder(), file = Write(profile, "a.md", "abc"), id;
             using (var app = new InkletProcess("\"" + file + "\"", profile)) {
-                id = Start(app);
+                id = app.Ready();
                 app.Call("draft", new { documentId = id, revision = 1, text = "abc", name = "a.md", path = file });
                 var delta = app.Call("draftDelta", new { documentId = id, baseRevision = 1, revision = 2, change = new { from = 3, to = 3, insert = "d" } });
                 Assert.True(delta["persisted"]);
@@ -185,7 +161,7 @@ namespace Inklet.Tests {
         [Fact]
         public void SessionCacheRoundTrips() {
             using (var app = new InkletProcess()) {
-                string id = Start(app);
+                string id = app.Ready();
                 var snapshot = new { documentId = id, version = 1, savedRevision = 3, session = new { revision = 3, source = "cached" }, info = new { name = "未命名.md", path = (string)null, hash = "" } };
                 Assert.True(app.Call("storeSession", new { documentId = id, snapshot })["persisted"]);
                 Assert.Equal("cached", app.Call("readSession", new { documentId = id })["session"]["source"]);
@@ -198,7 +174,7 @@ namespace Inklet.Tests {
         [Fact]
         public void ClosingAsksThePage() {
             using (var app = new InkletProcess()) {
-                string id = Start(app);
+                string id = app.Ready();
                 app.Call("state", new { documentId = id, dirty = true });
                 Assert.Equal("仍有未保存文档，关闭已取消。", app.Error("closeDocuments", new { ids = new[] { id } }));
                 string window = Screen.WaitWindow("* 未命名.md - Inklet 墨点");
@@ -220,7 +196,7 @@ namespace Inklet.Tests {
         public void ExternalChangesAreOffered() {
             string profile = InkletProcess.TempFolder(), file = Write(profile, "a.md", "mine");
             using (var app = new InkletProcess("\"" + file + "\"", profile)) {
-                string id = Start(app);
+                string id = app.Ready();
                 app.Call("state", new { documentId = id, dirty = true });
                 int count = app.Lines.Length;
                 File.WriteAllText(file, "theirs");
@@ -238,7 +214,7 @@ namespace Inklet.Tests {
             string profile = InkletProcess.TempFolder(), file = Write(profile, "d/note.md", "");
             string png = Convert.ToBase64String(new byte[] { 0x89, 0x50, 0x4e, 0x47, 13, 10, 26, 10, 0, 0, 0, 13, 1, 2 });
             using (var app = new InkletProcess("\"" + file + "\"", profile)) {
-                string id = Start(app);
+                string id = app.Ready();
                 string path = app.Call("importImage", new { documentId = id, data = png, mime = "image/png" })["path"];
                 Assert.StartsWith(".inklet-assets/", path);
                 Assert.True(File.Exists(Path.Combine(profile, "d", path)));
@@ -255,7 +231,7 @@ namespace Inklet.Tests {
         public void ReadingPositionIsKeptPerFile() {
             string profile = InkletProcess.TempFolder(), file = Write(profile, "a.md", "text");
             using (var app = new InkletProcess("\"" + file + "\"", profile)) {
-                string id = Start(app);
+                string id = app.Ready();
                 var position = new { sourcePosition = 3, heading = "h", headingLevel = 1, blockProgress = 0.5, activePane = "rich" };
                 Assert.True(app.Call("saveReadingPosition", new { documentId = id, position }));
                 Assert.Equal(3, app.Call("readReadingPosition", new { documentId = id })["SourcePosition"]);

@@ -92,6 +92,24 @@ namespace Inklet.Tests {
             return Json.Deserialize<Dictionary<string, object>>(WaitLine(line => line.StartsWith(prefix), timeout).Substring(view.ToString().Length + 9));
         }
 
+        /// <summary>Posts a command that shows a file dialog, answers the dialog (Escape cancels it when
+        /// answer is null; overwrite confirms replacing a file), runs during, and returns the reply.</summary>
+        public Dictionary<string, object> PostThroughDialog(string command, object args, string title, string answer, bool overwrite = false, Action during = null) {
+            int id = Interlocked.Increment(ref nextId) + 1000, count = Lines.Length;
+            Send("1 message " + Json.Serialize(new { id, command, args }));
+            Screen.Answer(title, answer, answer == null ? "Escape" : "Return");
+            if (overwrite) { Thread.Sleep(800); Screen.Xdotool("key Return"); }
+            during?.Invoke();
+            return Json.Deserialize<Dictionary<string, object>>(WaitLine(line => line.StartsWith("1 message {\"id\":" + id + ","), from: count).Substring(10));
+        }
+
+        /// <summary>hello and ready, as the page starts; returns the active document's id.</summary>
+        public string Ready() {
+            string id = Call("hello")["document"]["id"];
+            Call("ready");
+            return id;
+        }
+
         public dynamic Call(string command, object args = null, int view = 1, int timeout = 20000) {
             var reply = Post(command, args, view, timeout);
             Assert.False(reply.ContainsKey("error"), command + ": " + (reply.ContainsKey("error") ? reply["error"] : ""));

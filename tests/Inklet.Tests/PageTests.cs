@@ -9,12 +9,6 @@ using Xunit;
 namespace Inklet.Tests {
     /// <summary>Jobs 6, 18, 23 and 25: document images, export, web links and diagnostics.</summary>
     public class PageTests {
-        static string Start(InkletProcess app) {
-            string id = app.Call("hello")["document"]["id"];
-            app.Call("ready");
-            return id;
-        }
-
         static string Request(InkletProcess app, string url) {
             int count = app.Lines.Length;
             app.Send("1 request " + url);
@@ -32,7 +26,7 @@ namespace Inklet.Tests {
             string hash;
             using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(image)).Replace("-", "").ToLowerInvariant();
             using (var app = new InkletProcess("\"" + file + "\"", profile)) {
-                string id = Start(app);
+                string id = app.Ready();
                 string served = "200 7 " + hash + " Content-Type: image/png";
                 Assert.StartsWith("1 response " + served, Request(app, "https://inklet-files.local/" + id + "/pics/p.png"));
                 Assert.StartsWith("1 response " + served, Request(app, "https://inklet-files.local/image?document=" + id + "&path=pics%2Fp.png"));
@@ -42,18 +36,14 @@ namespace Inklet.Tests {
             }
         }
 
-        static Dictionary<string, object> Export(InkletProcess app, object args, string title, string answer, int id) {
+        static Dictionary<string, object> Export(InkletProcess app, object args, string title, string answer) {
             int count = app.Lines.Length;
-            bool overwrite = File.Exists(answer);
-            app.Send("1 message " + InkletProcess.Json.Serialize(new { id, command = "export", args }));
-            Screen.Answer(title, answer);
-            if (overwrite) { System.Threading.Thread.Sleep(800); Screen.Xdotool("key Return"); }
-            if (title == "导出 PDF") {
+            return app.PostThroughDialog("export", args, title, answer, File.Exists(answer), delegate {
+                if (title != "导出 PDF") return;
                 app.WaitLine(line => line.StartsWith("2 navigate https://inklet-export.local/document.html 200"), from: count);
                 app.WaitLine(line => line.StartsWith("2 script "), from: count);
                 app.Send("2 message \"ready\"");
-            }
-            return InkletProcess.Json.Deserialize<Dictionary<string, object>>(app.WaitLine(line => line.StartsWith("1 message {\"id\":" + id + ","), from: count).Substring(10));
+            });
         }
 
         [Fact]
@@ -61,17 +51,17 @@ namespace Inklet.Tests {
             string profile = InkletProcess.TempFolder(), file = Path.Combine(profile, "page.html");
             File.WriteAllText(file, "source");
             using (var app = new InkletProcess("\"" + file + "\"", profile)) {
-                string id = Start(app);
+                string id = app.Ready();
                 string html = "<html><body><h1>Report</h1><p>Hello PDF</p></body></html>", output = Path.Combine(profile, "out");
-                Assert.Equal(output + ".html", ((Dictionary<string, object>)Export(app, new { documentId = id, format = "html", name = "page.md", html }, "导出 HTML", output + ".html", 1)["result"])["path"]);
+                Assert.Equal(output + ".html", ((Dictionary<string, object>)Export(app, new { documentId = id, format = "html", name = "page.md", html }, "导出 HTML", output + ".html")["result"])["path"]);
                 Assert.Equal(html, File.ReadAllText(output + ".html"));
                 string word = Convert.ToBase64String(Encoding.ASCII.GetBytes("PK\u0003\u0004word"));
-                Export(app, new { documentId = id, format = "docx", name = "page.md", data = word }, "导出 DOCX", output + ".docx", 2);
+                Export(app, new { documentId = id, format = "docx", name = "page.md", data = word }, "导出 DOCX", output + ".docx");
                 Assert.Equal("PK\u0003\u0004word", File.ReadAllText(output + ".docx"));
-                Assert.Equal("Word 文件生成失败。", Export(app, new { documentId = id, format = "docx", name = "page.md", data = Convert.ToBase64String(new byte[8]) }, "导出 DOCX", output + "2.docx", 3)["error"]);
-                Assert.Equal("不能用导出文件覆盖当前 Markdown。", Export(app, new { documentId = id, format = "html", name = "page.md", html }, "导出 HTML", file, 4)["error"]);
+                Assert.Equal("Word 文件生成失败。", Export(app, new { documentId = id, format = "docx", name = "page.md", data = Convert.ToBase64String(new byte[8]) }, "导出 DOCX", output + "2.docx")["error"]);
+                Assert.Equal("不能用导出文件覆盖当前 Markdown。", Export(app, new { documentId = id, format = "html", name = "page.md", html }, "导出 HTML", file)["error"]);
                 Assert.Equal("source", File.ReadAllText(file));
-                Export(app, new { documentId = id, format = "pdf", name = "page.md", html }, "导出 PDF", output + ".pdf", 5);
+                Export(app, new { documentId = id, format = "pdf", name = "page.md", html }, "导出 PDF", output + ".pdf");
                 string pdf = Encoding.ASCII.GetString(File.ReadAllBytes(output + ".pdf"));
                 Assert.StartsWith("%PDF-", pdf);
                 Assert.Contains("(Hello PDF) Tj", pdf);
@@ -82,7 +72,7 @@ namespace Inklet.Tests {
         [Fact]
         public void OnlyWebLinksAreOpened() {
             using (var app = new InkletProcess()) {
-                Start(app);
+                app.Ready();
                 Assert.Equal("不支持的链接。", app.Error("external", new { url = "file:///etc/passwd" }));
                 // Under Mono the shell has no handler for the link: Process.Start was reached and failed.
                 Assert.Equal("Cannot find the specified file", app.Error("external", new { url = "https://example.com/" }));
@@ -98,7 +88,7 @@ namespace Inklet.Tests {
         [Fact]
         public void StateAndFailuresAreRecorded() {
             using (var app = new InkletProcess()) {
-                string id = Start(app);
+                string id = app.Ready();
                 app.Call("state", new { documentId = id, dirty = true, name = "草稿.md", characters = 12 });
                 Screen.WaitWindow("* 草稿.md - Inklet 墨点");
                 app.Call("searchState", new { active = true, queryLength = 4, matches = 2, failed = true, query = "secret" });

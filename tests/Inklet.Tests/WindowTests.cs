@@ -18,8 +18,7 @@ namespace Inklet.Tests {
             string profile = InkletProcess.TempFolder(), file = Path.Combine(profile, "a.md");
             File.WriteAllText(file, "moved");
             using (var app = new InkletProcess("\"" + file + "\"", profile)) {
-                string id = app.Call("hello")["document"]["id"], token = Token();
-                app.Call("ready");
+                string id = app.Ready(), token = Token();
                 Assert.False(app.Call("dragDocument", new { documentId = id })["outside"]);
                 var bounds = app.Call("windowBounds");
                 Assert.True(bounds["width"] > 0 && bounds["right"] > bounds["left"]);
@@ -48,8 +47,7 @@ namespace Inklet.Tests {
         [Fact]
         public void CancelledMovesLeaveTheDocument() {
             using (var app = new InkletProcess()) {
-                string id = app.Call("hello")["document"]["id"], token = Token();
-                app.Call("ready");
+                string id = app.Ready(), token = Token();
                 var snapshot = Snapshot(id, null);
                 Assert.Equal("窗口移交请求无效。", app.Error("detachDocument", new { documentId = id, token = "not-a-token", snapshot }));
                 app.Call("detachDocument", new { documentId = id, token, snapshot });
