@@ -12,6 +12,7 @@ namespace Inklet {
     public sealed class ResourcePack : IDisposable {
         static readonly object sync=new object();
         static readonly Dictionary<string,ZipArchive> warmed=new Dictionary<string,ZipArchive>(StringComparer.OrdinalIgnoreCase);
+        static readonly HashSet<string> claimed=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string,string> types=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase){
             {".html","text/html; charset=utf-8"},{".js","text/javascript; charset=utf-8"},{".mjs","text/javascript; charset=utf-8"},{".css","text/css; charset=utf-8"},
             {".json","application/json"},{".svg","image/svg+xml"},{".png","image/png"},{".jpg","image/jpeg"},{".gif","image/gif"},{".webp","image/webp"},
@@ -22,12 +23,13 @@ namespace Inklet {
         public static void WarmUp(string path){
             try{
                 ZipArchive opened=ZipFile.OpenRead(path);
-                lock(sync){if(warmed.ContainsKey(path))opened.Dispose();else warmed[path]=opened;}
+                // A pack already made for this path does not wait for the warmed archive, so a late one is closed.
+                lock(sync){if(warmed.ContainsKey(path)||claimed.Contains(path))opened.Dispose();else warmed[path]=opened;}
             }catch(IOException){}catch(UnauthorizedAccessException){}catch(InvalidDataException){}
         }
 
         public ResourcePack(string path){
-            lock(sync){if(warmed.TryGetValue(path,out archive))warmed.Remove(path);}
+            lock(sync){if(warmed.TryGetValue(path,out archive))warmed.Remove(path);claimed.Add(path);}
             if(archive==null)archive=ZipFile.OpenRead(path);
         }
 
