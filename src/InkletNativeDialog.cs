@@ -33,10 +33,11 @@ namespace Inklet {
                     if(texts[i]==null)continue;
                     Button item=new Button{Text=texts[i],DialogResult=results[i],AutoSize=true};
                     buttons.Controls.Add(item);
-                    if(i==0){dialog.AcceptButton=item;dialog.ActiveControl=item;}
+                    if(i==0)dialog.AcceptButton=item;
                 }
                 layout.Controls.Add(buttons);
                 dialog.Controls.Add(layout);
+                dialog.ActiveControl=(Control)dialog.AcceptButton;
                 return dialog.ShowDialog(owner);
             }
         }
