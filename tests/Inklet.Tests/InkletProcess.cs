@@ -54,6 +54,8 @@ namespace Inklet.Tests {
             start.EnvironmentVariables["HOME"] = Home;
             start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+            // The start-up update probe reads a manifest on this machine, never the default endpoints.
+            start.EnvironmentVariables["INKLET_UPDATE_MANIFEST_URL"] = Path.Combine(Home, "no-update.json");
             if (environment != null) foreach (var pair in environment) start.EnvironmentVariables[pair.Key] = pair.Value;
             Process = Process.Start(start);
             Process.StandardInput.AutoFlush = true;
