@@ -230,16 +230,16 @@ namespace Microsoft.Web.WebView2.Core
                     content.Append('(').Append(new string(line.Select(c => c > 255 ? '?' : c).ToArray()).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")).Append(") Tj T*\n");
                 pages.Add(content.Append("ET").ToString());
             }
+            var latin1 = Encoding.GetEncoding(28591);
             var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", null, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>" };
             var kids = new List<string>();
             foreach (string content in pages)
             {
-                objects.Add("<< /Length " + Encoding.GetEncoding(28591).GetByteCount(content) + " >>\nstream\n" + content + "\nendstream");
+                objects.Add("<< /Length " + latin1.GetByteCount(content) + " >>\nstream\n" + content + "\nendstream");
                 objects.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + width + " " + height + "] /Resources << /Font << /F1 3 0 R >> >> /Contents " + (objects.Count) + " 0 R >>");
                 kids.Add(objects.Count + " 0 R");
             }
             objects[1] = "<< /Type /Pages /Kids [" + string.Join(" ", kids) + "] /Count " + kids.Count + " >>";
-            var latin1 = Encoding.GetEncoding(28591);
             using (var stream = new MemoryStream())
             {
                 Action<string> put = value => { byte[] bytes = latin1.GetBytes(value); stream.Write(bytes, 0, bytes.Length); };
