@@ -71,14 +71,16 @@ namespace Inklet.Tests {
             File.WriteAllText(file, "saved\n");
             string id;
             using (var app = new InkletProcess("\"" + file + "\"", profile)) {
-                id = app.Call("hello")["document"]["id"];
-                app.Call("draft", new { documentId = id, revision = 1, text = "saved\nunsaved\n", name = "draft.md", path = file, hash = "" });
+                var loaded = app.Call("hello")["document"];
+                id = loaded["id"];
+                app.Call("draft", new { documentId = id, revision = 1, text = "saved\nunsaved\n", name = "draft.md", path = file, hash = loaded["hash"] });
                 app.Process.Kill();
             }
             using (var app = new InkletProcess("", profile)) {
                 var document = app.Call("hello")["document"];
                 Assert.Equal(id, document["id"]);
                 Assert.Equal("saved\nunsaved\n", document["text"]);
+                Assert.Equal(file, document["path"]);
                 Assert.True(document["restored"]);
                 Assert.True(app.CallItems("workspaceList").Single()["dirty"] is true);
             }
