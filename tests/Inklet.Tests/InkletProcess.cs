@@ -90,8 +90,13 @@ namespace Inklet.Tests {
         public Dictionary<string, object> Post(string command, object args = null, int view = 1, int timeout = 20000) {
             int id = Interlocked.Increment(ref nextId) + 1000;
             Send(view + " message " + Json.Serialize(new { id, command, args = args ?? new { } }));
-            string prefix = view + " message {\"id\":" + id + ",";
-            return Json.Deserialize<Dictionary<string, object>>(WaitLine(line => line.StartsWith(prefix), timeout).Substring(view.ToString().Length + 9));
+            return Message(view, "{\"id\":" + id + ",", timeout, 0);
+        }
+
+        /// <summary>The JSON of the first message to view from line index from on that starts with start.</summary>
+        Dictionary<string, object> Message(int view, string start, int timeout, int from) {
+            string prefix = view + " message ";
+            return Json.Deserialize<Dictionary<string, object>>(WaitLine(line => line.StartsWith(prefix + start), timeout, from).Substring(prefix.Length));
         }
 
         /// <summary>Posts a command that shows a file dialog, answers the dialog (Escape cancels it when
@@ -102,7 +107,7 @@ namespace Inklet.Tests {
             Screen.Answer(title, answer, answer == null ? "Escape" : "Return");
             if (overwrite) { Thread.Sleep(800); Screen.Xdotool("key Return"); }
             during?.Invoke();
-            return Json.Deserialize<Dictionary<string, object>>(WaitLine(line => line.StartsWith("1 message {\"id\":" + id + ","), from: count).Substring(10));
+            return Message(1, "{\"id\":" + id + ",", 20000, count);
         }
 
         /// <summary>hello and ready, as the page starts; returns the active document's id.</summary>
@@ -126,9 +131,7 @@ namespace Inklet.Tests {
 
         /// <summary>The data of the next event of that name posted to view after line index from.</summary>
         public Dictionary<string, object> Event(string name, int view = 1, int from = 0, int timeout = 20000) {
-            string prefix = view + " message {\"event\":\"" + name + "\"";
-            var message = Json.Deserialize<Dictionary<string, object>>(WaitLine(line => line.StartsWith(prefix), timeout, from).Substring(view.ToString().Length + 9));
-            return message["data"] as Dictionary<string, object>;
+            return Message(view, "{\"event\":\"" + name + "\"", timeout, from)["data"] as Dictionary<string, object>;
         }
 
         /// <summary>A JSON array of objects from a reply.</summary>

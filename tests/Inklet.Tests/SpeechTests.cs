@@ -8,12 +8,18 @@ using Xunit;
 namespace Inklet.Tests {
     /// <summary>Job 24: read aloud through the speech stand-in (stubs/speech) on a free port.</summary>
     public class SpeechTests {
-        [Fact]
-        public void SpeechComesBackAsMp3() {
+        /// <summary>A port on 127.0.0.1 that nothing listens on.</summary>
+        static int FreePort() {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void SpeechComesBackAsMp3() {
+            int port = FreePort();
             string stub = Path.Combine(InkletProcess.BuildDirectory, "..", "..", "..", "stubs", "speech", "bin", Path.GetFileName(InkletProcess.BuildDirectory), "net10.0", "SpeechStub.dll");
             using (var service = Process.Start(new ProcessStartInfo("dotnet", "\"" + stub + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true }))
             using (var app = new InkletProcess()) {
@@ -34,11 +40,7 @@ namespace Inklet.Tests {
                     Assert.True(longSpeech.Length > shortSpeech.Length * 2);
                     speak(new { text = "hello", provider = "openai", endpoint = "http://127.0.0.1:" + port + "/v1", apiKey = "key" });
                     Assert.Equal("不支持的语音服务。", app.Error("synthesizeSpeech", new { text = "hello", provider = "other" }));
-                    var closed = new TcpListener(IPAddress.Loopback, 0);
-                    closed.Start();
-                    int nothing = ((IPEndPoint)closed.LocalEndpoint).Port;
-                    closed.Stop();
-                    Assert.StartsWith("语音合成失败：", app.Error("synthesizeSpeech", new { text = "hello", endpoint = "ws://127.0.0.1:" + nothing + "/edge" }));
+                    Assert.StartsWith("语音合成失败：", app.Error("synthesizeSpeech", new { text = "hello", endpoint = "ws://127.0.0.1:" + FreePort() + "/edge" }));
                 }
                 finally { if (!service.HasExited) service.Kill(); }
             }

@@ -15,7 +15,7 @@ namespace Inklet.Tests {
             return folder;
         }
 
-        static void WaitUntil(Func<bool> condition) {
+        public static void WaitUntil(Func<bool> condition) {
             for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
             Assert.True(condition());
         }

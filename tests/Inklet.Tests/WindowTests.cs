@@ -88,8 +88,7 @@ namespace Inklet.Tests {
             }
             // The default profile started from another folder repairs the registration.
             using (var app = new InkletProcess("", "", home, Path.Combine(moved, "Inklet.exe"))) {
-                for (int i = 0; i < 100 && !Registered(home, "software/classes/inklet.markdown/shell/open/command").Contains(moved); i++) System.Threading.Thread.Sleep(100);
-                Assert.Contains(Path.Combine(moved, "Inklet.exe"), Registered(home, "software/classes/inklet.markdown/shell/open/command"));
+                StartTests.WaitUntil(() => Registered(home, "software/classes/inklet.markdown/shell/open/command").Contains(Path.Combine(moved, "Inklet.exe")));
             }
             Directory.Delete(build, true);
             Directory.Delete(moved, true);
