@@ -484,7 +484,7 @@ namespace Inklet
         private static void RestoreFromBackup(string originalPath, string backupPath)
         {
             if (string.IsNullOrEmpty(originalPath) || string.IsNullOrEmpty(backupPath)) return;
-            try { if (!File.Exists(originalPath) && File.Exists(backupPath)) File.Move(backupPath, originalPath); } catch { }
+            try { if (File.Exists(backupPath)) { if (File.Exists(originalPath)) File.Delete(originalPath); File.Move(backupPath, originalPath); } } catch { }
         }
 
         private static void DownloadBinary(string url, string savePath, int timeoutMs, long expectedBytes, Action<string, int> onProgress)

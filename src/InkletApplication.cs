@@ -48,7 +48,7 @@ namespace Inklet {
             settingsPath=Path.Combine(profile,"settings.json");
             // A missing, unreadable, malformed or null settings file leaves the empty dictionary
             // in place.
-            if(File.Exists(settingsPath)){try{settings=Store.Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(settingsPath))??settings;}catch(IOException){}catch(ArgumentException){}catch(InvalidOperationException){}}
+            if(File.Exists(settingsPath)){try{settings=Store.Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(settingsPath))??settings;}catch(IOException){}catch(UnauthorizedAccessException){}catch(ArgumentException){}catch(InvalidOperationException){}}
             CreateWindow(file,true);
             // 更新备份清理与孤儿文件清理不参与启动关键路径：全放后台线程，
             // 让第一个窗口尽快完成绘制。

@@ -358,7 +358,8 @@ namespace Inklet
                         }
                         catch { }
                         info = values;
-                        Watch();
+                        // Watchers and the forms timer belong to the UI thread.
+                        BeginInvoke(new Action(Watch));
                     }
                     return (object)new
                     {
@@ -1125,7 +1126,8 @@ namespace Inklet
         private void Watch()
         {
             var generation = ++watchGeneration;
-            externalTimer.Stop();
+            // Ids queued before this call, e.g. while a save ran, are still reported.
+            if (externalChanges.Count == 0) externalTimer.Stop();
             foreach (var watcher in watchers) watcher.Dispose();
             watchers.Clear();
             foreach (var group in workspace.Documents.Where(item => item.Path != null).GroupBy(item => Path.GetDirectoryName(item.Path), StringComparer.OrdinalIgnoreCase))

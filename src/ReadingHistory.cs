@@ -121,7 +121,8 @@ public sealed class ReadingHistory {
         entry.UpdatedAt = DateTimeOffset.UtcNow.ToString("O");
         if (!Valid(entry)) { throw new ArgumentException("Invalid reading position."); }
         lock (sync) {
-            List<ReadingPosition> entries = ReadAll();
+            // A copy, so a failed write leaves the cached list as it is on disk.
+            List<ReadingPosition> entries = new List<ReadingPosition>(ReadAll());
             entries.RemoveAll(previous => string.Equals(previous.Path, entry.Path, StringComparison.OrdinalIgnoreCase));
             // Inserting at the front keeps this entry when ReadAll takes the first per path and
             // when the list is cut to 500.

@@ -52,10 +52,10 @@ namespace Inklet {
         private delegate bool EnumerateWindow(IntPtr window, IntPtr argument);
 
         /// <summary>
-        /// The hash is taken of the full path, so different spellings of one profile folder give
-        /// the same 16-character prefix and the same identity.
+        /// The hash is taken of the upper-cased full path, so different spellings of one profile
+        /// folder give the same 16-character prefix and the same identity.
         /// </summary>
-        public static string Identity(string profile) { return "Inklet-" + FileStore.TextHash(Path.GetFullPath(profile)).Substring(0, 16); }
+        public static string Identity(string profile) { return "Inklet-" + FileStore.TextHash(Path.GetFullPath(profile).ToUpperInvariant()).Substring(0, 16); }
 
         /// <summary>
         /// EnumWindows stops at the first top-level window carrying the identity property; the

@@ -33,6 +33,16 @@ namespace Inklet.Tests {
             return package;
         }
 
+        /// <summary>A copy of package whose Inklet.resources entry holds a broken deflate block.</summary>
+        static string Damaged(string package) {
+            byte[] bytes = File.ReadAllBytes(package);
+            int name = System.Text.Encoding.GetEncoding(28591).GetString(bytes).IndexOf("Inklet.resources", StringComparison.Ordinal);
+            bytes[name + "Inklet.resources".Length + BitConverter.ToUInt16(bytes, name - 2)] = 7;
+            string damaged = Path.Combine(Path.GetDirectoryName(package), "damaged.zip");
+            File.WriteAllBytes(damaged, bytes);
+            return damaged;
+        }
+
         [Fact]
         public void UpdateIsAppliedAndRelaunches() {
             string build = StartTests.CopyBuild(), work = InkletProcess.TempFolder(), package = Package(work, "new page");
@@ -74,6 +84,8 @@ namespace Inklet.Tests {
                 Assert.StartsWith("下载文件 SHA-256 哈希校验不一致", refused(Manifest(work, "0.11.25", package, new string('0', 64))));
                 Assert.StartsWith("下载文件并非合法的 Inklet 便携包", refused(Manifest(work, "0.11.25", text)));
                 Assert.StartsWith("新版 RSA-2048 数字签名核验未通过", refused(Manifest(work, "0.11.25", package, signature: Convert.ToBase64String(new byte[256]))));
+                // A package that breaks while unpacking puts the old exe and page back.
+                Assert.StartsWith("解压并替换新版组件失败", refused(Manifest(work, "0.11.25", Damaged(package))));
                 Assert.Equal(exe, File.ReadAllText(Path.Combine(build, "Inklet.exe")));
                 Assert.Equal(page, ExtractPage(build));
                 // skipRelaunch applies the update and keeps this process running.
