@@ -65,19 +65,19 @@ namespace Inklet
         {
             EnsureTls12Enabled();
             string vCurrent = string.IsNullOrEmpty(currentVersion) ? CurrentAppVersion : currentVersion;
-            string envIgnored = Environment.GetEnvironmentVariable("INKLET_UPDATE_MANIFEST_URL");
+            string envManifestUrl = Environment.GetEnvironmentVariable("INKLET_UPDATE_MANIFEST_URL");
             string envCurr = Environment.GetEnvironmentVariable("INKLET_UPDATE_CURRENT_VERSION");
             if (!string.IsNullOrEmpty(envCurr)) vCurrent = envCurr;
 
             List<string> endpoints = new List<string>();
             if (!string.IsNullOrEmpty(customManifestUrl))
                 endpoints.Add(customManifestUrl);
-            else if (!string.IsNullOrEmpty(envIgnored))
-                endpoints.Add(envIgnored);
+            else if (!string.IsNullOrEmpty(envManifestUrl))
+                endpoints.Add(envManifestUrl);
             else
                 endpoints.AddRange(DefaultManifestEndpoints);
 
-            foreach (string epRaw in endpoints.ToArray())
+            foreach (string epRaw in endpoints)
             {
                 if (string.IsNullOrEmpty(epRaw)) continue;
                 try
@@ -168,9 +168,9 @@ namespace Inklet
         {
             object val;
             if (!dict.TryGetValue(key, out val) || val == null) return;
-            System.Collections.IEnumerable eb = val as System.Collections.IEnumerable;
-            if (eb == null || val is string) return;
-            foreach (object item in eb)
+            System.Collections.IEnumerable items = val as System.Collections.IEnumerable;
+            if (items == null || val is string) return;
+            foreach (object item in items)
             {
                 string s = Convert.ToString(item);
                 if (!string.IsNullOrWhiteSpace(s)) target.Add(s.Trim());
@@ -310,17 +310,16 @@ namespace Inklet
             }
             if (!string.IsNullOrEmpty(manifest.FallbackExeUrl) && !candidates.Contains(manifest.FallbackExeUrl)) candidates.Add(manifest.FallbackExeUrl);
 
-            string[] candArr = candidates.ToArray();
             string expectedSha = manifest.Sha256.Trim().ToUpperInvariant();
             bool downloadedValidly = false;
             bool shaAlreadyVerified = false;
 
-            for (int i = 0; i < candArr.Length; i++)
+            for (int i = 0; i < candidates.Count; i++)
             {
                 try
                 {
                     if (File.Exists(tempDownload)) File.Delete(tempDownload);
-                    string dlUrl = candArr[i];
+                    string dlUrl = candidates[i];
                     if (dlUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) && expectedSha.Length >= 8)
                     {
                         dlUrl += (dlUrl.IndexOf('?') >= 0 ? "&" : "?") + "sha=" + expectedSha.Substring(0, 8);
@@ -369,8 +368,7 @@ namespace Inklet
                     try { beforeReplaceResources(); } catch { }
                 }
 
-                bool applied = isZip ? ApplyZipPackageUpdate(tempDownload, targetDir, targetExePath, out errorMessage) : ApplySingleExeUpdate(tempDownload, targetExePath, out errorMessage);
-                return applied;
+                return isZip ? ApplyZipPackageUpdate(tempDownload, targetDir, targetExePath, out errorMessage) : ApplySingleExeUpdate(tempDownload, targetExePath, out errorMessage);
             }
             finally
             {
@@ -399,7 +397,7 @@ namespace Inklet
         {
             errorMessage = "";
             string exeNameOnly = Path.GetFileName(targetExePath);
-            string targetResNameOnly = Path.Combine(targetDir, "Inklet.resources");
+            string targetResPath = Path.Combine(targetDir, "Inklet.resources");
 
             string backupExePath = null;
             string backupResPath = null;
@@ -431,7 +429,7 @@ namespace Inklet
                     if (exeEntry == null) { errorMessage = "更新压缩包内未找到 Inklet.exe 主程序。"; return false; }
 
                     backupExePath = MoveToBackup(targetExePath);
-                    if (File.Exists(targetResNameOnly)) backupResPath = MoveToBackup(targetResNameOnly);
+                    if (File.Exists(targetResPath)) backupResPath = MoveToBackup(targetResPath);
 
                     foreach (ZipArchiveEntry entry in archive.Entries)
                     {
@@ -457,8 +455,8 @@ namespace Inklet
                         {
                             entry.ExtractToFile(destFilePath, true);
                         }
-                        catch (IOException) { if (string.Equals(destFilePath, targetExePath, StringComparison.OrdinalIgnoreCase) || string.Equals(destFilePath, targetResNameOnly, StringComparison.OrdinalIgnoreCase)) throw; }
-                        catch (UnauthorizedAccessException) { if (string.Equals(destFilePath, targetExePath, StringComparison.OrdinalIgnoreCase) || string.Equals(destFilePath, targetResNameOnly, StringComparison.OrdinalIgnoreCase)) throw; }
+                        catch (IOException) { if (string.Equals(destFilePath, targetExePath, StringComparison.OrdinalIgnoreCase) || string.Equals(destFilePath, targetResPath, StringComparison.OrdinalIgnoreCase)) throw; }
+                        catch (UnauthorizedAccessException) { if (string.Equals(destFilePath, targetExePath, StringComparison.OrdinalIgnoreCase) || string.Equals(destFilePath, targetResPath, StringComparison.OrdinalIgnoreCase)) throw; }
                     }
                 }
                 return true;
@@ -466,7 +464,7 @@ namespace Inklet
             catch (Exception ex)
             {
                 RestoreFromBackup(targetExePath, backupExePath);
-                RestoreFromBackup(targetResNameOnly, backupResPath);
+                RestoreFromBackup(targetResPath, backupResPath);
                 errorMessage = "解压并替换新版组件失败：" + ex.Message;
                 return false;
             }

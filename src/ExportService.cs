@@ -50,8 +50,7 @@ public static class ExportService {
     window.Controls.Add(view);
     // Closing the window cancels the wait, which makes ExportPdf return false and Export return
     // null.
-    FormClosedEventHandler cancelClosed=(sender,args)=>ready.TrySetCanceled();
-    window.FormClosed+=cancelClosed;
+    window.FormClosed+=(sender,args)=>ready.TrySetCanceled();
     window.Show(owner);
     owner.Enabled=false;
     await view.EnsureCoreWebView2Async(editor.CoreWebView2.Environment);

@@ -109,8 +109,8 @@ namespace Inklet {
                     // checked again on the UI thread.
                     if(recipient.IsDisposed)return;
                     recipient.SendEvent("updateAvailable",new{
-                        hasUpdate=true,autoPopup=true,currentVersion="0.11.24",releasePageUrl="https://inklet.example/",
-                        manifest=found.ToDictionary("0.11.24")
+                        hasUpdate=true,autoPopup=true,currentVersion=AutoUpdater.CurrentAppVersion,releasePageUrl="https://inklet.example/",
+                        manifest=found.ToDictionary(AutoUpdater.CurrentAppVersion)
                     });
                 }));}catch{}
             });

@@ -158,10 +158,10 @@ namespace Inklet
         }
         protected override void WndProc(ref Message message)
         {
-            // 74 is WM_COPYDATA. Only messages carrying this app's tag and an even byte length
-            // from 2 to 64002 are accepted, which is at most 32000 UTF-16 characters plus the
+            // Only WM_COPYDATA messages carrying this app's tag and an even byte length from 2 to
+            // 64002 are accepted, which is at most 32000 UTF-16 characters plus the
             // terminator. Length / 2 - 1 drops the terminator, so 10 bytes give 4 characters.
-            if (message.Msg == 74 && message.LParam != IntPtr.Zero)
+            if (message.Msg == ShellIntegration.CopyDataMessage && message.LParam != IntPtr.Zero)
             {
                 var data = (ShellIntegration.CopyData)Marshal.PtrToStructure(message.LParam, typeof(ShellIntegration.CopyData));
                 if (data.Tag == ShellIntegration.MessageTag && data.Data != IntPtr.Zero && data.Length >= 2 && data.Length <= 64002 && data.Length % 2 == 0)
@@ -373,7 +373,7 @@ namespace Inklet
                         windowId = WindowId,
                         recovery = (object)null,
                         startupWarning = startupIssue,
-                        appVersion = "0.11.24",
+                        appVersion = AutoUpdater.CurrentAppVersion,
                         releasePageUrl = "https://inklet-releases.example/"
                     };
                 });
@@ -888,7 +888,7 @@ namespace Inklet
                     windowId = WindowId,
                     recovery = (object)null,
                     startupWarning = startupIssue,
-                    appVersion = "0.11.24",
+                    appVersion = AutoUpdater.CurrentAppVersion,
                     releasePageUrl = "https://inklet-releases.example/"
                 };
             }
@@ -1028,12 +1028,12 @@ namespace Inklet
                 // for applyUpdate.
                 var manual = BooleanValue(args, "manual");
                 var customUrl = StringValue(args, "manifestUrl", null);
-                var manifest = await Task.Run(delegate { return AutoUpdater.CheckForUpdate("0.11.24", customUrl, manual ? 5500 : 4500); });
+                var manifest = await Task.Run(delegate { return AutoUpdater.CheckForUpdate(AutoUpdater.CurrentAppVersion, customUrl, manual ? 5500 : 4500); });
                 if (manifest != null)
                 {
                     application.PendingUpdate = manifest;
                 }
-                return new { hasUpdate = manifest != null, currentVersion = "0.11.24", releasePageUrl = "https://inklet-releases.example/", manifest = manifest != null ? (object)manifest.ToDictionary("0.11.24") : null };
+                return new { hasUpdate = manifest != null, currentVersion = AutoUpdater.CurrentAppVersion, releasePageUrl = "https://inklet-releases.example/", manifest = manifest != null ? (object)manifest.ToDictionary(AutoUpdater.CurrentAppVersion) : null };
             }
             if (command == "applyUpdate")
             {
@@ -1044,7 +1044,7 @@ namespace Inklet
                 var targetManifest = application.PendingUpdate;
                 if (targetManifest == null || !string.IsNullOrEmpty(customUrl))
                 {
-                    targetManifest = await Task.Run(delegate { return AutoUpdater.CheckForUpdate("0.11.24", customUrl, 5500); });
+                    targetManifest = await Task.Run(delegate { return AutoUpdater.CheckForUpdate(AutoUpdater.CurrentAppVersion, customUrl, 5500); });
                 }
                 if (targetManifest == null)
                 {
@@ -1078,14 +1078,13 @@ namespace Inklet
                     }
                     else application.ReleaseAllResourcesForUpdate();
                 };
-                var capturedTarget = targetManifest;
-                var applied = await Task.Run(delegate { return AutoUpdater.DownloadVerifyAndApplyUpdate(capturedTarget, exePath, false, progress, release, out updateError); });
+                var applied = await Task.Run(delegate { return AutoUpdater.DownloadVerifyAndApplyUpdate(targetManifest, exePath, false, progress, release, out updateError); });
                 if (!applied)
                 {
-                    return new { ok = false, error = updateError, releasePageUrl = string.IsNullOrEmpty(capturedTarget.WebUrl) ? "https://inklet-releases.example/" : capturedTarget.WebUrl };
+                    return new { ok = false, error = updateError, releasePageUrl = string.IsNullOrEmpty(targetManifest.WebUrl) ? "https://inklet-releases.example/" : targetManifest.WebUrl };
                 }
                 if (!skipRelaunch) application.RelaunchAfterSelfUpdate();
-                return new { ok = true, updatedVersion = capturedTarget.LatestVersion, relaunching = !skipRelaunch };
+                return new { ok = true, updatedVersion = targetManifest.LatestVersion, relaunching = !skipRelaunch };
             }
             if (command == "external")
             {

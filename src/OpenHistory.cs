@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Web.Script.Serialization;
 
 namespace Inklet {
@@ -36,8 +35,7 @@ namespace Inklet {
             var info = new FileInfo(file);
             if (cachedEntries != null && info.Exists)
             {
-                DateTime writeTime = info.LastWriteTimeUtc;
-                if (writeTime.Ticks == cachedWriteTicks && info.Length == cachedLength) return cachedEntries;
+                if (info.LastWriteTimeUtc.Ticks == cachedWriteTicks && info.Length == cachedLength) return cachedEntries;
             }
             foreach (string candidate in new[] { file, Path.Combine(directory, ".inklet-backups", "open-history.json.bak") })
             {
@@ -106,10 +104,8 @@ namespace Inklet {
                 OpenedAt = DateTimeOffset.UtcNow.ToString("O") };
             // Non-Markdown extensions are silently not recorded.
             if (!Valid(entry)) return;
-            bool lockTaken = false;
-            try
+            lock (sync)
             {
-                Monitor.Enter(sync, ref lockTaken);
                 var entries = new List<OpenHistoryEntry>(ReadCached());
                 // The same path opened twice gives two entries, each with its own Id.
                 entries.Insert(0, entry);
@@ -123,7 +119,6 @@ namespace Inklet {
                 cachedWriteTicks = info.Exists ? info.LastWriteTimeUtc.Ticks : -1;
                 cachedLength = info.Exists ? info.Length : -1;
             }
-            finally { if (lockTaken) Monitor.Exit(sync); }
         }
 
         public string Resolve(string id) {

@@ -16,7 +16,7 @@ namespace Inklet {
         public const string ProgId = "Inklet.Markdown";
         public const string DocumentIconName = "Markdown.ico";
         /// <summary>
-        /// Same value as the 0x004A literal that ForwardOpen passes.
+        /// WM_COPYDATA, the message ForwardOpen sends and InkletWindow accepts.
         /// </summary>
         public const int CopyDataMessage = 74;
         public static readonly IntPtr MessageTag = new IntPtr(0x00494E4B);
@@ -167,7 +167,7 @@ namespace Inklet {
                 IntPtr reply;
                 // 0x0002 aborts if the target is hung. The wait is capped at 3000 ms. A zero
                 // return means failure or timeout.
-                return SendMessageTimeout(target, 0x004A, IntPtr.Zero, ref data, 0x0002, 3000, out reply) != IntPtr.Zero &&
+                return SendMessageTimeout(target, CopyDataMessage, IntPtr.Zero, ref data, 0x0002, 3000, out reply) != IntPtr.Zero &&
                     reply == new IntPtr(1);
             }
             finally { Marshal.FreeHGlobal(memory); }
